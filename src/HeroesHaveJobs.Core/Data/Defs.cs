@@ -117,6 +117,8 @@ namespace HeroesHaveJobs.Core.Data
     {
         /// <summary>power, ward, fortune or swift.</summary>
         public string Effect { get; set; }
+        /// <summary>power: the fraction added to party power; swift: the trip's length multiplier; fortune: how much
+        /// rarer the loot rolls.</summary>
         public double Value { get; set; }
     }
 
@@ -248,7 +250,8 @@ namespace HeroesHaveJobs.Core.Data
         /// <summary>The classes it touches.</summary>
         public List<string> Classes { get; set; } = new List<string>();
         public bool IsBonus { get; set; }
-        /// <summary>The fraction added to (bonus) or taken from (penalty) each such hero's power.</summary>
+        /// <summary>A bonus: the fraction of party power each hero of the classes adds. A penalty (negative): the
+        /// fraction the party loses when none of its heroes is of the classes.</summary>
         public double Value { get; set; }
     }
 }
