@@ -108,7 +108,7 @@ namespace HeroesHaveJobs.Game.UI
             }
 
             // The shelf, one tab per kind of jewelry; a gatherer opens on amulets, anyone else on rings.
-            if (tab == null) tab = h.Activity == HeroActivity.Gather ? "amulet" : "ring";
+            if (tab == null) tab = h.Activity == HeroActivity.Working ? "amulet" : "ring";
             var held = V.State.Inventory.Where(kv => kv.Value > 0 && V.IsJewelry(kv.Key)).Select(kv => kv.Key).ToList();
             var tabs = Ui.Row();
             tabs.AddToClassList("bind-tabs");
@@ -130,7 +130,7 @@ namespace HeroesHaveJobs.Game.UI
                 var cost = V.BindCost(id);
                 var price = Ui.Row(Ui.Icon(ArtLibrary.Load(D.Economy.Currencies[0].Icon), 16), Ui.Text(" " + cost, V.State.Gold >= cost ? "gold-text" : "bad"));
                 price.tooltip = "Gold to bind it";
-                var card = ItemUi.GearCard(App, id, () => { picked = pick; Rebuild(); }, price: price);
+                var card = ItemUi.GearCard(App, id, () => { picked = pick; Rebuild(); }, right: price);
                 if (id == picked) card.AddToClassList("selected");
                 root.Add(card);
             }

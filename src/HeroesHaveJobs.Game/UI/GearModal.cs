@@ -15,7 +15,7 @@ namespace HeroesHaveJobs.Game.UI
         {
             var h = V.FindHero(heroId);
             if (h == null) return;
-            bool preferTool = h.Activity == HeroActivity.Gather;
+            bool preferTool = h.Activity == HeroActivity.Working;
             // Only what the hero could pick up is offered; the kind their work wants comes first,
             // then the strongest.
             var items = V.State.Inventory.Where(kv => kv.Value > 0).Select(kv => V.Item(kv.Key)).Where(i => i != null

@@ -21,7 +21,7 @@ namespace HeroesHaveJobs.Game.UI
             view = new WorldMapView(App,
                 node =>
                 {
-                    if (node.Type == NodeType.Base) return null;
+                    if (node.Type == NodeType.Village) return null;
                     if (!string.IsNullOrEmpty(node.Dungeon))
                     {
                         var entry = V.CanEnterSite(node.Dungeon);

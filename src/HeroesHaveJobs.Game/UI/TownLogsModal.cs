@@ -116,7 +116,7 @@ public sealed class TownLogsModal : Modal
                 string place = string.IsNullOrEmpty(f.Place) || !D.Nodes.TryGetValue(f.Place, out var fn)
                     ? f.Place ?? "—" : fn.Name;
                 var row = Ui.Row(Ui.Text(f.Name, "small"));
-                var f2 = HeroDetail.FallenPowerLabel(V, f, "small", header: true);
+                var f2 = HeroDetail.FallenPowerLabel(V, f, "small", suffix: true);
                 if (f2 != null)
                 {
                     row.Add(Ui.Text(" · ", "small"));
@@ -294,8 +294,8 @@ public sealed class TownLogsModal : Modal
         var tips = new List<TownTip>();
 
         int idle = V.State.Heroes.Count(h => h.Activity == HeroActivity.Idle);
-        int expedition = V.State.Heroes.Count(h => h.Activity == HeroActivity.Expedition);
-        int working = V.State.Heroes.Count(h => h.Activity == HeroActivity.Work);
+        int expedition = V.State.Heroes.Count(h => h.Activity == HeroActivity.Adventuring);
+        int working = V.State.Heroes.Count(h => h.Activity == HeroActivity.Working);
         int popCap = V.PopulationCap;
         int heroCount = V.State.Heroes.Count;
 

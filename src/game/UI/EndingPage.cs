@@ -34,7 +34,7 @@ namespace HeroesHaveJobs.Game.UI
             root.Add(col);
 
             var foot = Ui.El("ending-foot");
-            foot.Add(Ui.Btn("Return to Title", ReturnToTitle, "title-btn ending-btn", noCountdown: true));
+            foot.Add(Ui.Btn("Return to Title", ReturnToTitle, "title-btn ending-btn"));
             root.Add(foot);
         }
 

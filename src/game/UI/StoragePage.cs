@@ -2,7 +2,6 @@ using System.Collections.Generic;
 using System.Linq;
 using HeroesHaveJobs.Core.Data;
 using HeroesHaveJobs.Core.Town;
-using HeroesHaveJobs.Game.Audio;
 using UnityEngine;
 using UnityEngine.UIElements;
 

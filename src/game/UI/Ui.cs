@@ -35,7 +35,7 @@ namespace HeroesHaveJobs.Game.UI
             return b;
         }
 
-        public static Image Icon(Texture2D tex, float size, string classes = null)
+        public static Image Icon(Texture2D tex, float size = 24, string classes = null)
         {
             var img = new Image
             {

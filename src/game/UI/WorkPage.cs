@@ -10,7 +10,7 @@ public sealed class WorkPage(AppRoot app) : Page(app)
 {
     protected override void Build(VisualElement root)
     {
-        var working = V.State.Heroes.Count(h => h.Activity == HeroActivity.Worked);
+        var working = V.State.Heroes.Count(h => h.Activity == HeroActivity.Working);
         Section(root, $"Shops ({working} heroes working)");
         root.Add(Ui.Text($"Workers produce every {D.Rules.Village.ShopTickSeconds}s on the wall clock. " +
                          "Gather shops fill materials; craft shops turn them into weapons and tools. The Lumber Mill both " +
@@ -32,7 +32,7 @@ public sealed class WorkPage(AppRoot app) : Page(app)
 
         var head = Ui.Row(
             Ui.Icon(ArtLibrary.Load(b.Sprite), 40),
-            Ui.Col(Ui.Text($"{b.Name}  Lv {village.Level(b.Id)}", "title"), Ui.Text(DescribeBuilding(village, b), "muted small")).AddTo(className: "grow"),
+            Ui.Col(Ui.Text($"{b.Name}  Lv {village.Level(b.Id)}", "title"), Ui.Text(DescribeBuilding(village, b), "muted small")).AddTo("grow"),
             upgradeButton ? Ui.Btn("Upgrade", () => app.OpenModal(new BuildingModal(app, b.Id)), "secondary small") : null);
         card.Add(head);
 
@@ -119,7 +119,7 @@ public sealed class WorkPage(AppRoot app) : Page(app)
         var self = Ui.El("card worker-slot");
         self.Add(Ui.Row(
             Ui.Icon(ArtLibrary.Hero(data, h, portrait: true), 32),
-            Ui.Col(Ui.Text(h.Name, "small"), Ui.Text(data.Professions[h.Profession].Name, "muted small")).AddTo(className: "grow")));
+            Ui.Col(Ui.Text(h.Name, "small"), Ui.Text(data.Professions[h.Profession].Name, "muted small")).AddTo("grow")));
         self.Add(Ui.Text(Output(v, h), "small good"));
         self.Add(Ui.Btn("Take off", () => app.Act(v.Unassign(id), $"{h.Name} stopped working."), "secondary small"));
         return self;
@@ -141,7 +141,7 @@ public sealed class AssignModal(AppRoot app, string buildingId, string? professi
                 allowed.Contains(h.Profession)
                 && h.Activity != HeroActivity.Adventuring
                 // A hero already working in this building isn't offered again.
-                && (h.Activity != HeroActivity.Worked || h.Building != b.Id))
+                && (h.Activity != HeroActivity.Working || h.Building != b.Id))
             .OrderByDescending(h => h.Activity == HeroActivity.Idle)
             .ThenBy(h => h.Name)
             .ToList();
@@ -156,7 +156,7 @@ public sealed class AssignModal(AppRoot app, string buildingId, string? professi
         {
             var id = h.Id;
             var why = V.CanAssign(id, buildingId);
-            var self = HeroQuickCard.Build(App, h, selected: false, why.Ok ? WorkPage.Output(V, h) : why.Error, disabled: !why.Ok);
+            var self = HeroQuickCard.Build(App, h, floating: false, why.Ok ? WorkPage.Output(V, h) : why.Error, footerBad: !why.Ok);
             if (why.Ok)
                 Ui.OnTap(self, () => { Act(V.Assign(id, buildingId), $"{h.Name} works at the {b.Name}."); Close(); });
             else

@@ -48,7 +48,7 @@ public sealed class InteriorScene : VisualElement
     float nextStrike, nextPuff, last;
     static Texture2D glowTexture;
 
-    public InteriorScene(string buildingId, bool working)
+    public InteriorScene(string buildingId, bool working = false)
     {
         room = Rooms[buildingId];
         style.overflow = Overflow.Hidden;

@@ -135,6 +135,27 @@ namespace HeroesHaveJobs.Game.UI
             OnChanged();
         }
 
+        private void Update()
+        {
+            current?.Frame();
+            if (pendingExpeditionReport != null && quietFrame != Time.frameCount) OpenExpeditionReport();
+            if (pendingEnding) ShowEnding();
+            if (Session.Village != null && Time.unscaledTime >= nextUiTick)
+            {
+                nextUiTick = Time.unscaledTime + 0.25f;
+                Refresh();
+            }
+            var wide = Screen.width > Screen.height;
+            if (wide != Wide) { ApplyOrientation(wide); Invalidate(); }
+            var safe = Screen.safeArea;
+            if (safe == lastSafeArea) return;
+            lastSafeArea = safe;
+            root.style.paddingLeft = safe.xMin;
+            root.style.paddingRight = Screen.width - safe.xMax;
+            root.style.paddingTop = Screen.height - safe.yMax;
+            root.style.paddingBottom = safe.yMin;
+        }
+
         private void OnDisable()
         {
             if (Session == null) return;
@@ -338,7 +359,7 @@ namespace HeroesHaveJobs.Game.UI
             version++;
             // A completed quest gets its own report; toasts raised in the same frame
             // are dropped.
-            if (e.Kind == VillageEventKind.QuestCompleted)
+            if (e.Kind == VillageEventKind.Return)
             {
                 pendingExpeditionReport = e;
                 quietFrame = Time.frameCount;

@@ -210,10 +210,10 @@ namespace HeroesHaveJobs.Game.UI
             if (n.Level != null && v.ShowExpeditionPower(id))
             {
                 double lo = v.RecommendedPower(id, ExpeditionDifficulty.Normal);
-                double hi = v.RecommendedPower(id, ExpeditionDifficulty.Mythic);
+                double hi = v.RecommendedPower(id, ExpeditionDifficulty.Nightmare);
                 info.Add(Ui.Text($"Power {lo:0}–{hi:0}  (Normal–Mythic)", "small"));
                 var (lLo, _) = v.DungeonLootLevels(id, ExpeditionDifficulty.Normal);
-                var (_, lHi) = v.DungeonLootLevels(id, ExpeditionDifficulty.Mythic);
+                var (_, lHi) = v.DungeonLootLevels(id, ExpeditionDifficulty.Nightmare);
                 info.Add(Ui.Text($"Gear lv {lLo}–{lHi}", "small"));
             }
             else if (n.Level != null && !v.ShowExpeditionPower(id))

@@ -56,7 +56,7 @@ namespace HeroesHaveJobs.Game.UI
                 return true;
             }
             var building = D.Buildings[id];
-            return building.Category == BuildingCategory.Workshop
+            return building.Category == BuildingCategory.Shop
                 ? V.Workers(id).Count > 0
                 : V.Level(id) > 0;
         }
@@ -129,7 +129,7 @@ namespace HeroesHaveJobs.Game.UI
             {
                 tile.Add(Ui.Text($"{V.FreeBeds}/{V.Beds} beds free", "small"));
             }
-            if (b.Category == BuildingCategory.Workshop)
+            if (b.Category == BuildingCategory.Shop)
             {
                 int slots = b.AllProfessions.Sum(p => V.WorkerSlots(b.Id, p));
                 tile.Add(Ui.Text($"{V.Workers(b.Id).Count}/{slots} working", "small"));
@@ -186,7 +186,7 @@ namespace HeroesHaveJobs.Game.UI
             }
 
             UpgradeSection(root);
-            if (b.Category == BuildingCategory.Workshop)
+            if (b.Category == BuildingCategory.Shop)
             {
                 Section(root, "Workers");
                 root.Add(WorkPage.ShopCard(App, b.Id, false));
@@ -321,7 +321,7 @@ namespace HeroesHaveJobs.Game.UI
                 foreach (var (id, label) in timers)
                 {
                     var hero = V.FindHero(id);
-                    if (hero == null || hero.Activity != HeroActivity.Recovering)
+                    if (hero == null || hero.Activity != HeroActivity.Infirmary)
                     {
                         Rebuild();
                         return;

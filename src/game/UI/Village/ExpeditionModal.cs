@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using HeroesHaveJobs.Core.Data;
 using HeroesHaveJobs.Core.Town;
-using HeroesHaveJobs.Core.Town.Village;
 using UnityEngine;
 using UnityEngine.UIElements;
 
@@ -25,7 +24,7 @@ namespace HeroesHaveJobs.Game.UI
 
         protected override void Build(VisualElement root)
         {
-            picked.RemoveAll(id => V.FindHero(id)?.Activity != Activity.Idle);
+            picked.RemoveAll(id => V.FindHero(id)?.Activity != HeroActivity.Idle);
             if (D.Nodes.TryGetValue(destination, out var n) && !string.IsNullOrEmpty(n.Dungeon))
             {
                 var site = V.CanEnterSite(n.Dungeon);

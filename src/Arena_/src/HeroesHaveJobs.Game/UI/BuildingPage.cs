@@ -92,7 +92,7 @@ namespace HeroesHaveJobs.Game.UI
                 foreach (var (id, label) in timers)
                 {
                     var h = V.FindHero(id);
-                    if (h == null || h.Activity != HeroActivity.Healing) { Rebuild(); return; }
+                    if (h == null || h.Activity != HeroActivity.Infirmary) { Rebuild(); return; }
                     long now = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
                     int left = h.HealedAt > 0 ? (int)Math.Max(0, h.HealedAt - now) : 0;
                     label.text = left > 0 ? FmtHeal(left) : "ready";
@@ -229,7 +229,7 @@ namespace HeroesHaveJobs.Game.UI
             var flow = Ui.Row();
             flow.AddToClassList("interior-flow");
             var crafters = b.AllProfessions.Select(id => D.Professions[id])
-                .Where(p => p.Category == ProfessionCategory.Crafting).ToList();
+                .Where(p => p.Category == ProfessionCategory.Gather).ToList();
             var working = b.AllProfessions.Select(id => D.Professions[id])
                 .Where(p => p.Category == ProfessionCategory.Working).ToList();
             string crafts = crafters.Select(p => p.Production.Item).FirstOrDefault(id => id != null);
@@ -240,7 +240,7 @@ namespace HeroesHaveJobs.Game.UI
                     D.Items.TryGetValue(crafts, out var idf) ? idf.Name : crafts);
                 flow.Add(made.root);
                 WatchProduce(b.Id, made, crafts,
-                    () => BatchOf(V.Workers(b.Id).Where(h => D.Professions[h.Profession].Category == ProfessionCategory.Crafting)),
+                    () => BatchOf(V.Workers(b.Id).Where(h => D.Professions[h.Profession].Category == ProfessionCategory.Gather)),
                     gather: true, consume: working.Count > 0 ? () => V.CraftInputPerTick(b.Id) : null);
             }
             else if (bakes != null)

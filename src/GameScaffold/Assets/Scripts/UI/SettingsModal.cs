@@ -2,7 +2,6 @@ using System;
 using UnityEngine;
 using UnityEngine.UIElements;
 using HeroesHaveJobs.Core.Data;
-using HeroesHaveJobs.UI;
 
 namespace HeroesHaveJobs.Game.UI {
 

@@ -4,8 +4,6 @@ using System.Globalization;
 using UnityEngine;
 using UnityEngine.UIElements;
 using HeroesHaveJobs.Core.Town;
-using HeroesHaveJobs.Town;
-using HeroesHaveJobs.UI;
 
 namespace HeroesHaveJobs.Game.UI {
 
