@@ -20,9 +20,13 @@ namespace HeroesHaveJobs.Tests
     {
         public string DataDir { get; }
 
+        /// <summary>What the game wrote to standard error; an exception there fails the test.</summary>
+        private readonly StringWriter errors = new StringWriter();
+
         public GameScreen(int width = 960, int height = 540, string dataDir = null)
         {
             EngineHost.Reset();
+            Console.SetError(errors);
             DataDir = dataDir ?? Path.Combine(Path.GetTempPath(), "hhj-test-" + Guid.NewGuid().ToString("N"));
             Application.persistentDataPath = DataDir;
             Screen.SetResolution(width, height, FullScreenMode.Windowed);
@@ -33,7 +37,11 @@ namespace HeroesHaveJobs.Tests
         public GameSession Session => GameSession.Instance;
         public Village Village => Session.Village;
 
-        public void Run(float seconds) => EngineHost.RunFor(seconds, 0.05f);
+        public void Run(float seconds)
+        {
+            EngineHost.RunFor(seconds, 0.05f);
+            if (errors.ToString().Contains("Exception")) throw new Xunit.Sdk.XunitException(errors.ToString());
+        }
 
         /// <summary>Every element on screen, depth first.</summary>
         public IEnumerable<VisualElement> Elements() => EngineHost.Roots.SelectMany(Walk);
@@ -62,6 +70,41 @@ namespace HeroesHaveJobs.Tests
             EngineHost.Click(target, at);
             Run(0.3f);
         }
+
+        /// <summary>A new village named through the title screen, its intro skipped and its guide closed.</summary>
+        public void Found(string name = "Oakvale")
+        {
+            Click("New Game");
+            Type(name);
+            Click("Begin");
+            Click("Skip");
+            Run(2f);
+            if (Screen.width > Screen.height) Click("Let's begin");   // the guide shows in landscape only
+        }
+
+        /// <summary>A tap on the landscape town picture at a fraction of its 1280x720 art, drawn "cover".</summary>
+        public void TapTown(float fx, float fy)
+        {
+            var scene = Elements().OfType<TownScene>().Single();
+            Rect r = scene.contentRect;
+            float k = Mathf.Max(r.width / 1280f, r.height / 720f);
+            Click(scene, new Vector2((r.width - 1280f * k) / 2f + fx * 1280f * k, (r.height - 720f * k) / 2f + fy * 720f * k));
+        }
+
+        /// <summary>The village's clock moved on, then frames run.</summary>
+        public void Later(long seconds)
+        {
+            Village.SyncTime(Village.State.Now + seconds);
+            Run(0.5f);
+        }
+
+        /// <summary>A card, tile or row on screen (the last one: modals lie on top) with this text in it.</summary>
+        public VisualElement Holding(string cls, string text) =>
+            Elements().Where(e => e.ClassListContains(cls)).LastOrDefault(e => Inside(e).OfType<TextElement>().Any(l => l.text == text))
+            ?? throw new Xunit.Sdk.XunitException($"No {cls} with \"{text}\" on screen:\n{Text}");
+
+        /// <summary>Everything below an element, depth first.</summary>
+        public static IEnumerable<VisualElement> Inside(VisualElement e) => e.Children().SelectMany(c => Inside(c).Prepend(c));
 
         public void Type(string value)
         {

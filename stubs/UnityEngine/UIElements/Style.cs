@@ -52,10 +52,13 @@ namespace UnityEngine.UIElements
         public static implicit operator StyleEnum<T>(T v) => new StyleEnum<T>(v);
     }
 
+    public struct Background { public Texture2D texture { get; set; } }
+
     public struct StyleBackground
     {
         public StyleBackground(Texture2D v) { texture = v; }
         internal Texture2D texture { get; }
+        public Background value => new Background { texture = texture };
     }
 
     public struct Translate
