@@ -1,4 +1,6 @@
+using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using HeroesHaveJobs.Core.Data;
 using Xunit;
@@ -71,6 +73,13 @@ namespace HeroesHaveJobs.Tests
             foreach (string i in rules.Village.StartItems.Keys) Has(D.Items, i, "startItems");
             Has(D.Items, rules.Food.Item, "food");
             Has(D.Items, rules.Expedition.Potion.Item, "potion");
+            var art = D.BuildingList.Select(b => b.Sprite)
+                .Concat(D.Classes.Values.SelectMany(c => new[] { c.Art.Sprite, c.Art.Portrait, c.Art.Icon }))
+                .Concat(D.Professions.Values.Select(p => p.Icon)).Concat(D.Items.Values.Select(i => i.Icon))
+                .Concat(D.ItemTypes.Values.Select(t => t.Icon)).Concat(D.Economy.Currencies.Select(c => c.Icon))
+                .Concat(D.Map.Nodes.Select(n => n.Sprite));
+            foreach (string a in art)
+                if (!File.Exists(Path.Combine(AppContext.BaseDirectory, "Assets", "Resources", a + ".png"))) missing.Add("art: " + a);
             Assert.Empty(missing);
         }
     }
