@@ -68,9 +68,9 @@ namespace HeroesHaveJobs.Tests
         {
             using var game = new GameScreen();
             game.Click("New Game");
-            game.Type("Millbrook");
+            game.Type("");   // a blank name stands for Hearthvale
             game.Click("Begin");
-            Assert.Equal("Millbrook", game.Village.State.Name);
+            Assert.Equal("Hearthvale", game.Village.State.Name);
             Assert.Equal(4, game.Village.State.Heroes.Count);
             // A tap on the band reads on; left alone, a panel moves on when its narration is done.
             Assert.True(game.Shows("Once, heroes were paid"), game.Text);
@@ -79,10 +79,10 @@ namespace HeroesHaveJobs.Tests
             game.Run(9f);
             Assert.True(game.Shows("They got jobs."), game.Text);
             game.Click(game.Elements().First(e => e.ClassListContains("intro-band")));
-            Assert.True(game.Shows("You are the mayor of Millbrook."), game.Text);
+            Assert.True(game.Shows("You are the mayor of Hearthvale."), game.Text);
             game.Click(game.Elements().First(e => e.ClassListContains("intro-band")));
             game.Run(2f);
-            Assert.False(game.Shows("Millbrook."), game.Text);
+            Assert.False(game.Shows("Hearthvale."), game.Text);
 
             // The village in landscape, with the guide's plate over each place.
             Assert.True(game.Elements().OfType<TownScene>().Any());
@@ -96,6 +96,7 @@ namespace HeroesHaveJobs.Tests
             // A second village skips its intro at the first panel and is met by the guide too.
             game.Click("...");
             game.Click("Return to title");
+            Assert.True(game.Shows("Hearthvale  ·  1m played"), game.Text);
             game.Click("New Game");
             game.Type("Fernhill");
             game.Click("Begin");

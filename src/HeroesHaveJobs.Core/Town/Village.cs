@@ -29,7 +29,7 @@ namespace HeroesHaveJobs.Core.Town
             var rules = data.Rules.Village;
             var state = new VillageState
             {
-                Name = name, Gold = rules.StartGold, Now = now, CreatedAt = now, LastShopTick = now, Rng = seed,
+                Name = string.IsNullOrWhiteSpace(name) ? "Hearthvale" : name, Gold = rules.StartGold, Now = now, CreatedAt = now, LastShopTick = now, Rng = seed,
                 Prestige = prestige ?? new PrestigeState(),
                 Buildings = new Dictionary<string, int>(rules.StartBuildings),
                 Inventory = new Dictionary<string, int>(rules.StartItems),

@@ -55,7 +55,7 @@ namespace UnityEngine.UIElements
 
         public string label { get; set; }
 
-        public T value
+        public virtual T value
         {
             get => current;
             set
@@ -71,6 +71,7 @@ namespace UnityEngine.UIElements
     public class TextField : BaseField<string>
     {
         public int maxLength { get; set; } = -1;
+        public override string value { get => base.value; set => base.value = maxLength >= 0 && value?.Length > maxLength ? value.Substring(0, maxLength) : value; }
     }
 
     public class DropdownField : BaseField<string>
