@@ -31,6 +31,19 @@ namespace HeroesHaveJobs.Tests
         }
 
         [Fact]
+        public void ListsOfOneKindInSeveralFilesAreJoinedInFileOrder()
+        {
+            string dir = Directory.CreateTempSubdirectory("hhj-data-").FullName;
+            File.WriteAllText(Path.Combine(dir, "a.json"), "{\"items\": [{\"id\": \"item.a\"}], \"buildings\": [{\"id\": \"building.a\"}]}");
+            File.WriteAllText(Path.Combine(dir, "b.json"), "{\"items\": [{\"id\": \"item.b\"}], \"buildings\": [{\"id\": \"building.b\"}]}");
+            var data = GameData.Load(new DirectoryDataSource(dir));
+            Directory.Delete(dir, true);
+            Assert.Equal(new[] { "item.a", "item.b" }, data.Items.Keys);
+            Assert.Equal(new[] { "building.a", "building.b" }, data.BuildingList.Select(b => b.Id));
+            Assert.Equal(data.BuildingList, data.Buildings.Values);
+        }
+
+        [Fact]
         public void EveryIdTheDataNamesIsDefined()
         {
             var missing = new List<string>();

@@ -49,24 +49,24 @@ namespace HeroesHaveJobs.Core.Data
             {
                 foreach (var b in value)
                     for (int i = 0; i < b.Levels.Count; i++) b.Levels[i].Level = i + 1;
-                BuildingList = value;
-                Buildings = ById(value, b => b.Id);
+                BuildingList.AddRange(value);
+                Buildings = ById(value, b => b.Id, Buildings);
             }
         }
 
         [JsonProperty("professions")]
-        private List<ProfessionDef> ProfessionsIn { set { ProfessionList = value; Professions = ById(value, p => p.Id); } }
-        [JsonProperty("classes")] private List<ClassDef> ClassesIn { set => Classes = ById(value, c => c.Id); }
-        [JsonProperty("items")] private List<ItemDef> ItemsIn { set => Items = ById(value, i => i.Id); }
-        [JsonProperty("itemTypes")] private List<ItemTypeDef> ItemTypesIn { set => ItemTypes = ById(value, t => t.Id); }
-        [JsonProperty("rarities")] private List<RarityDef> RaritiesIn { set => Rarities = ById(value, r => r.Id); }
-        [JsonProperty("traits")] private List<TraitDef> TraitsIn { set => Traits = ById(value, t => t.Id); }
-        [JsonProperty("dungeons")] private List<DungeonDef> DungeonsIn { set => Dungeons = ById(value, d => d.Id); }
-        [JsonProperty("conditions")] private List<DungeonConditionDef> ConditionsIn { set => Conditions = ById(value, c => c.Id); }
+        private List<ProfessionDef> ProfessionsIn { set { ProfessionList.AddRange(value); Professions = ById(value, p => p.Id, Professions); } }
+        [JsonProperty("classes")] private List<ClassDef> ClassesIn { set => Classes = ById(value, c => c.Id, Classes); }
+        [JsonProperty("items")] private List<ItemDef> ItemsIn { set => Items = ById(value, i => i.Id, Items); }
+        [JsonProperty("itemTypes")] private List<ItemTypeDef> ItemTypesIn { set => ItemTypes = ById(value, t => t.Id, ItemTypes); }
+        [JsonProperty("rarities")] private List<RarityDef> RaritiesIn { set => Rarities = ById(value, r => r.Id, Rarities); }
+        [JsonProperty("traits")] private List<TraitDef> TraitsIn { set => Traits = ById(value, t => t.Id, Traits); }
+        [JsonProperty("dungeons")] private List<DungeonDef> DungeonsIn { set => Dungeons = ById(value, d => d.Id, Dungeons); }
+        [JsonProperty("conditions")] private List<DungeonConditionDef> ConditionsIn { set => Conditions = ById(value, c => c.Id, Conditions); }
 
-        private static Dictionary<string, T> ById<T>(List<T> list, Func<T, string> id)
+        private static Dictionary<string, T> ById<T>(List<T> list, Func<T, string> id, Dictionary<string, T> map = null)
         {
-            var map = new Dictionary<string, T>();
+            map ??= new Dictionary<string, T>();
             foreach (var x in list) map.Add(id(x), x);
             return map;
         }

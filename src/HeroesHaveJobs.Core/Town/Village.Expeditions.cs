@@ -122,7 +122,7 @@ namespace HeroesHaveJobs.Core.Town
         public Result CanStartExpedition(List<int> heroIds, string nodeId, ExpeditionDifficulty difficulty, string potion)
         {
             int size = Data.Rules.Expedition.PartySize;
-            if (heroIds == null || heroIds.Distinct().Count() != size) return Result.Fail($"Pick {size} heroes.");
+            if (heroIds == null || heroIds.Count != size || heroIds.Distinct().Count() != size) return Result.Fail($"Pick {size} heroes.");
             foreach (int id in heroIds)
             {
                 var hero = FindHero(id);

@@ -84,6 +84,7 @@ namespace HeroesHaveJobs.Game.UI
                 classIds.Add(cls.Id);
             }
 
+            if (!classIds.Contains(classFilter)) classFilter = null;
             int classIndex = Math.Max(0, classIds.IndexOf(classFilter));
             var classDd = new DropdownField(classChoices, classIndex);
             classDd.AddToClassList("heroes-filter-dd");
@@ -111,6 +112,7 @@ namespace HeroesHaveJobs.Game.UI
                 jobIds.Add(prof.Id);
             }
 
+            if (!jobIds.Contains(professionFilter)) professionFilter = null;
             int jobIndex = Math.Max(0, jobIds.IndexOf(professionFilter));
             var jobDd = new DropdownField(jobChoices, jobIndex);
             jobDd.AddToClassList("heroes-filter-dd");

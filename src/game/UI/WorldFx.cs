@@ -78,7 +78,7 @@ public sealed class WorldFx
                 s.Frames[i] = ArtLibrary.Load($"{Dir}world_fx_{p[1]}_{i}");
             s.El = Add(new Rect(float.Parse(p[2], CultureInfo.InvariantCulture), float.Parse(p[3], CultureInfo.InvariantCulture),
                 float.Parse(p[4], CultureInfo.InvariantCulture), float.Parse(p[5], CultureInfo.InvariantCulture)));
-            if (s.Frames[0] != null) { s.Shown = 0; s.El.style.backgroundImage = new StyleBackground(s.Frames[0]); }
+            if (s.Frames.Length > 0 && s.Frames[0] != null) { s.Shown = 0; s.El.style.backgroundImage = new StyleBackground(s.Frames[0]); }
             sprites.Add(s);
         }
     }

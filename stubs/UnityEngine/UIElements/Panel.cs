@@ -19,6 +19,12 @@ namespace UnityEngine.UIElements
         public Color colorClearValue { get; set; }
     }
 
+    public static class RuntimePanelUtils
+    {
+        // The stand-in lays its panels out at the screen's own size: a screen pixel is a panel unit.
+        public static Vector2 ScreenToPanel(IPanel panel, Vector2 screenPosition) => screenPosition;
+    }
+
     // Its root belongs to a panel the size of the Screen.
     public sealed class UIDocument : MonoBehaviour
     {

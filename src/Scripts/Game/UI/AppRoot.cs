@@ -150,10 +150,13 @@ namespace HeroesHaveJobs.Game.UI
             var safe = Screen.safeArea;
             if (safe == lastSafeArea) return;
             lastSafeArea = safe;
-            root.style.paddingLeft = safe.xMin;
-            root.style.paddingRight = Screen.width - safe.xMax;
-            root.style.paddingTop = Screen.height - safe.yMax;
-            root.style.paddingBottom = safe.yMin;
+            // Screen.safeArea is in screen pixels; the padding is in panel units.
+            var topLeft = RuntimePanelUtils.ScreenToPanel(root.panel, new Vector2(safe.xMin, Screen.height - safe.yMax));
+            var bottomRight = RuntimePanelUtils.ScreenToPanel(root.panel, new Vector2(Screen.width - safe.xMax, safe.yMin));
+            root.style.paddingLeft = topLeft.x;
+            root.style.paddingRight = bottomRight.x;
+            root.style.paddingTop = topLeft.y;
+            root.style.paddingBottom = bottomRight.y;
         }
 
         private void OnDisable()

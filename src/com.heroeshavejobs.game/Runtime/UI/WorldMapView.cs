@@ -376,7 +376,7 @@ namespace HeroesHaveJobs.Game.UI
                     expeditionMarkers[e.Id] = el;
                 }
 
-                foreach (var cls in new[] { "outbound", "atsite", "returning", "done" })
+                foreach (var cls in new[] { "marchingout", "fighting", "returning" })
                     el.EnableInClassList(cls, false);
                 el.EnableInClassList(phase.ToString().ToLowerInvariant(), true);
 

@@ -90,7 +90,7 @@ public sealed class TitleFx {
         float.Parse(f[3], CultureInfo.InvariantCulture),
         float.Parse(f[4], CultureInfo.InvariantCulture),
         float.Parse(f[5], CultureInfo.InvariantCulture)));
-      if (s.Frames[0] != null) {
+      if (s.Frames.Length > 0 && s.Frames[0] != null) {
         s.Shown = 0;
         s.El.style.backgroundImage = new StyleBackground(s.Frames[0]);
       }

@@ -90,8 +90,9 @@ namespace HeroesHaveJobs.Game.UI
                 var s = new Sprite
                 {
                     Kind = f[0], Owner = f[1],
-                    Box = new Rect(float.Parse(f[3]), float.Parse(f[4]), float.Parse(f[5]), float.Parse(f[6])),
-                    Pivot = new Vector2(float.Parse(f[7]), float.Parse(f[8])),
+                    Box = new Rect(float.Parse(f[3], CultureInfo.InvariantCulture), float.Parse(f[4], CultureInfo.InvariantCulture),
+                        float.Parse(f[5], CultureInfo.InvariantCulture), float.Parse(f[6], CultureInfo.InvariantCulture)),
+                    Pivot = new Vector2(float.Parse(f[7], CultureInfo.InvariantCulture), float.Parse(f[8], CultureInfo.InvariantCulture)),
                     Frames = new Texture2D[int.Parse(f[9])],
                     Fps = float.Parse(f[10], CultureInfo.InvariantCulture),
                     Phase = (float)rng.NextDouble() * 10f

@@ -188,7 +188,7 @@ namespace HeroesHaveJobs.Game
             dirty = false;
             if (Village == null || string.IsNullOrEmpty(SaveStore.CurrentId)) return;
             try { SaveStore.Write(SaveStore.CurrentId, SaveGame.Write(Village)); }
-            catch (Exception e) { Debug.LogError("Save failed: " + e.Message); }
+            catch (Exception e) { dirty = true; Debug.LogError("Save failed: " + e.Message); }
         }
 
         private void OnApplicationPause(bool paused)
