@@ -108,7 +108,7 @@ namespace HeroesHaveJobs.Game
 
         public Result NewGame(string name = null, PrestigeState prestige = null)
         {
-            if (SaveStore.Ids().Count >= 12) return Result.Fail("Too many villages. Delete one first.");
+            if (SaveStore.Ids().Count >= SaveStore.MaxSlots) return Result.Fail("Too many villages. Delete one first.");
             if (Village != null) Save();
             SaveStore.SetCurrent(SaveStore.AllocId());
             ulong seed = unchecked((ulong)DateTime.UtcNow.Ticks);

@@ -36,7 +36,7 @@ namespace HeroesHaveJobs.Game.UI
             // square and its plus keep the class the page's slots use.
             var slots = Ui.Row();
             slots.AddToClassList("bind-slots");
-            for (int i = 0; i < 3; i++)
+            for (int i = 0; i < D.Rules.Village.MaxBound; i++)
             {
                 var slot = Ui.El("hero-gear-slot bind-slot");
                 if (i < h.Bound.Count)
@@ -73,7 +73,7 @@ namespace HeroesHaveJobs.Game.UI
                 root.Add(confirm);
             }
 
-            if (h.Bound.Count >= 3)
+            if (h.Bound.Count >= D.Rules.Village.MaxBound)
             {
                 // Nothing to bind into — say so, rather than offering a confirm that can never succeed.
                 root.Add(Ui.Text("Every slot is bound. Tap a piece to break it and make room.", "muted small"));

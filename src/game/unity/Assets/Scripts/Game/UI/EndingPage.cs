@@ -10,7 +10,7 @@ namespace HeroesHaveJobs.Game.UI
     {
         public EndingPage(AppRoot app) : base(app)
         {
-            Root.RegisterCallback<AttachToPanelEvent>(_ => TownAudio.Piece("audio/ending_music"));
+            Root.RegisterCallback<AttachToPanelEvent>(_ => TownAudio.Piece(TownAudio.EndingMusic));
             Root.RegisterCallback<DetachFromPanelEvent>(_ => TownAudio.Piece(null));
         }
 

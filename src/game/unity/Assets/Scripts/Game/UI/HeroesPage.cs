@@ -337,7 +337,7 @@ namespace HeroesHaveJobs.Game.UI
             var status = Ui.Text("", "status hero-status");
             VisualElement portrait = Ui.El("hero-avatar",
                 Ui.Icon(ArtLibrary.Hero(d, h, true), 80), status);
-            var bind = Ui.Btn($"Bind {h.Bound.Count}/{3}",
+            var bind = Ui.Btn($"Bind {h.Bound.Count}/{d.Rules.Village.MaxBound}",
                 () => app.OpenModal(new BindModal(app, h.Id)),
                 "secondary small hero-bind", h.Activity != HeroActivity.Adventuring);
             bind.tooltip = $"Bind rings for power and amulets for faster work. Bound for good.";

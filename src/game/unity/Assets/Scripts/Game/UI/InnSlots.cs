@@ -145,7 +145,7 @@ public static class HeroQuickCard
     {
         var row = Ui.Row();
         row.AddToClassList("hero-quick-bound");
-        for (var i = 0; i < 3; i++)
+        for (var i = 0; i < v.Data.Rules.Village.MaxBound; i++)
         {
             var slot = Ui.El("hero-quick-bound-slot");
             if (i < h.Bound.Count)

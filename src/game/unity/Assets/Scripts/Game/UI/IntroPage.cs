@@ -29,7 +29,7 @@ namespace HeroesHaveJobs.Game.UI
         {
             // Music lifecycle lives in these two events: whatever tears the panel down (skip, tap, and
             // later the splash→guide switch) silences the audio and restores the village track.
-            Root.RegisterCallback<AttachToPanelEvent>(_ => { TownAudio.Piece("audio/title_epic"); TownAudio.Duck(true); });
+            Root.RegisterCallback<AttachToPanelEvent>(_ => { TownAudio.Piece(TownAudio.TitleMusic); TownAudio.Duck(true); });
             Root.RegisterCallback<DetachFromPanelEvent>(_ => { StopAudio(); TownAudio.Duck(false); TownAudio.Piece(null); });
         }
 

@@ -218,7 +218,7 @@ public sealed class GameMenuModal : Modal {
 
 public sealed class TitlePage : Page {
   public TitlePage(AppRoot app) : base(app) {
-    Root.RegisterCallback<AttachToPanelEvent>(_ => TownAudio.Piece("audio/title_epic"));
+    Root.RegisterCallback<AttachToPanelEvent>(_ => TownAudio.Piece(TownAudio.TitleMusic));
     Root.RegisterCallback<DetachFromPanelEvent>(_ => TownAudio.Piece(null));
   }
 

@@ -42,7 +42,7 @@ namespace HeroesHaveJobs.Game.UI
                 int copies = Mathf.CeilToInt(SceneWidth / skyWidth) + 1;
                 for (int i = 0; i < copies; i++) skies.Add(Add(loop, new Rect(0, 0, skyWidth + 4, SceneHeight)));
             }
-            Add(ArtLibrary.Load("town/town_scene"), new Rect(0, 0, SceneWidth, SceneHeight));
+            Add(ArtLibrary.Load(TownScene.Art), new Rect(0, 0, SceneWidth, SceneHeight));
             Load();
             for (int i = 0; i < 4; i++) birds.Add((Bird(), i * 0.9f));
             picture.schedule.Execute(Tick).Every(16);
