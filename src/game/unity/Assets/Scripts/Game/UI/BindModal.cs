@@ -114,8 +114,8 @@ namespace HeroesHaveJobs.Game.UI
             tabs.AddToClassList("bind-tabs");
             foreach (var (cat, label) in new[] { ("ring", "Rings"), ("amulet", "Amulets") })
             {
-                string c = cat; int n = held.Count(id => V.TypeOf(id)?.Category == c);
-                tabs.Add(Ui.Btn(label + " (" + n + ")", () => { tab = c; Rebuild(); }, tab == c ? "small" : "secondary small"));
+                int n = held.Count(id => V.TypeOf(id)?.Category == cat);
+                tabs.Add(Ui.Btn(label + " (" + n + ")", () => { tab = cat; Rebuild(); }, tab == cat ? "small" : "secondary small"));
             }
             root.Add(tabs);
             var shelf = held.Where(id => V.TypeOf(id)?.Category == tab).OrderByDescending(id => Power.ItemCombatPower(D, V.State, id) + Power.AmuletWorkBonus(D, V.State, id) * 100.0).ThenByDescending(id => V.Item(id)?.ItemLevel ?? 0).ToList();
@@ -126,11 +126,10 @@ namespace HeroesHaveJobs.Game.UI
             }
             foreach (string id in shelf)
             {
-                string pick = id;
                 var cost = V.BindCost(id);
                 var price = Ui.Row(Ui.Icon(ArtLibrary.Load(D.Economy.Currencies[0].Icon), 16), Ui.Text(" " + cost, V.State.Gold >= cost ? "gold-text" : "bad"));
                 price.tooltip = "Gold to bind it";
-                var card = ItemUi.GearCard(App, id, () => { picked = pick; Rebuild(); }, right: price);
+                var card = ItemUi.GearCard(App, id, () => { picked = id; Rebuild(); }, right: price);
                 if (id == picked) card.AddToClassList("selected");
                 root.Add(card);
             }

@@ -375,8 +375,7 @@ namespace HeroesHaveJobs.Game.UI
                     slot.AddToClassList("empty");
                     slot.Add(Ui.Text("+", "interior-plus"));
                     slot.tooltip = "Assign a " + profession.Name;
-                    string pid = professionId;
-                    Ui.OnTap(slot, () => App.OpenModal(new AssignModal(App, b.Id, pid)));
+                    Ui.OnTap(slot, () => App.OpenModal(new AssignModal(App, b.Id, professionId)));
                 }
                 else
                 {

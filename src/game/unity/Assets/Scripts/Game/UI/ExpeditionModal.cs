@@ -153,14 +153,13 @@ namespace HeroesHaveJobs.Game.UI
             if (stocked.Count == 0) { row.Add(Ui.Text("None in storage. The Alchemy Lab brews them.", "muted small")); return row; }
             foreach (var id in stocked)
             {
-                var item = id;
                 var chip = Ui.El("hero-gear-slot expedition-potion");
                 chip.Add(Ui.Icon(ArtLibrary.Item(V, id), size: 28));
                 chip.Add(Ui.Text($"{V.Count(id)}", "expedition-potion-count"));
                 if (id == potion) chip.AddToClassList("selected");
-                var item0 = V.Item(id);
-                chip.tooltip = item0?.Name + "\n" + item0?.Description;
-                Ui.OnTap(chip, () => { potion = potion == item ? null : item; Rebuild(); });
+                var item = V.Item(id);
+                chip.tooltip = item?.Name + "\n" + item?.Description;
+                Ui.OnTap(chip, () => { potion = potion == id ? null : id; Rebuild(); });
                 row.Add(chip);
             }
             var brew = V.Brew(potion);

@@ -340,7 +340,7 @@ namespace HeroesHaveJobs.Game.UI
             var bind = Ui.Btn($"Bind {h.Bound.Count}/{d.Rules.Village.MaxBound}",
                 () => app.OpenModal(new BindModal(app, h.Id)),
                 "secondary small hero-bind", h.Activity != HeroActivity.Adventuring);
-            bind.tooltip = $"Bind rings for power and amulets for faster work. Bound for good.";
+            bind.tooltip = "Bind rings for power and amulets for faster work. Bound for good.";
             VisualElement gearRow = Ui.Row(
                 Gear(app, h).AddTo("grow"),
                 bind);

@@ -58,9 +58,8 @@ namespace HeroesHaveJobs.Game.UI
             var tabs = Ui.El("row store-tabs");
             foreach (Tab t in new[] { Tab.Weapons, Tab.Tools, Tab.Jewelry, Tab.Materials })
             {
-                var id = t;
-                tabs.Add(Ui.Btn(TabLabel(id), () => { tab = id; Rebuild(); },
-                    tab == id ? "small" : "secondary small", true));
+                tabs.Add(Ui.Btn(TabLabel(t), () => { tab = t; Rebuild(); },
+                    tab == t ? "small" : "secondary small", true));
             }
             panel.Add(tabs);
 
@@ -117,8 +116,7 @@ namespace HeroesHaveJobs.Game.UI
             var visual = Ui.El("row wrap store-grid");
             foreach (string id in stored)
             {
-                var iid = id;
-                visual.Add(ItemUi.GearTile(App, id, () => App.OpenModal(new ItemModal(App, iid))));
+                visual.Add(ItemUi.GearTile(App, id, () => App.OpenModal(new ItemModal(App, id))));
             }
             // Every storehouse unit is a shelf slot, so fill the rest of this shelf with empty ones.
             int free = System.Math.Max(0, V.StoreCapacity - V.GearStored);
@@ -150,8 +148,7 @@ namespace HeroesHaveJobs.Game.UI
             var visual = Ui.El("row wrap store-grid");
             foreach (string id in stock)
             {
-                var iid = id;
-                visual.Add(ItemUi.StockTile(App, id, () => App.OpenModal(new ItemModal(App, iid))));
+                visual.Add(ItemUi.StockTile(App, id, () => App.OpenModal(new ItemModal(App, id))));
             }
             root.Add(visual);
             if (stock.Count == 0) root.Add(Ui.Text("No rations or materials stacked here.", "muted small"));
@@ -207,9 +204,8 @@ namespace HeroesHaveJobs.Game.UI
                 sections++;
             }
 
-            foreach (int t in StoredGear(shelf).Select(V.GearTier).Where(t => t > 0).Distinct().OrderBy(t => t))
+            foreach (int tier in StoredGear(shelf).Select(V.GearTier).Where(t => t > 0).Distinct().OrderBy(t => t))
             {
-                int tier = t;
                 string roman = ItemUi.RomanLevel(tier);
                 root.Add(Ui.Btn($"{roman} {V.SellAllPriceOfTier(tier, shelf)}g",
                     () => Act(V.SellAllOfTier(tier, shelf), $"Sold all {roman}."),

@@ -36,9 +36,8 @@ public sealed class TownLogsModal : Modal
         var tabs = Ui.El("row wrap town-log-tabs");
         foreach (var t in new[] { Tab.Overview, Tab.Expeditions, Tab.Town, Tab.Production })
         {
-            var id = t;
-            tabs.Add(Ui.Btn(TabLabel(id), () => { tab = id; Rebuild(); },
-                tab == id ? "small" : "secondary small"));
+            tabs.Add(Ui.Btn(TabLabel(t), () => { tab = t; Rebuild(); },
+                tab == t ? "small" : "secondary small"));
         }
         root.Add(tabs);
 

@@ -39,7 +39,7 @@ public sealed class WorkPage(AppRoot app) : Page(app)
         foreach (var professionId in b.AllProfessions)
         {
             var profession = data.Professions[professionId];
-            card.Add(Ui.Text($"{profession.Name}", "muted tiny"));
+            card.Add(Ui.Text(profession.Name, "muted tiny"));
             var slots = Ui.El("row wrap");
             var workers = village.Workers(b.Id, professionId);
             var slotCount = village.WorkerSlots(b.Id, professionId);
@@ -53,9 +53,8 @@ public sealed class WorkPage(AppRoot app) : Page(app)
                 }
                 if (i < slotCount)
                 {
-                    var pid = professionId;
                     var empty = Ui.El("card worker-slot empty", Ui.Text("+ Assign", "title"), Ui.Text($"a {profession.Name}", "muted small"));
-                    Ui.OnTap(empty, () => app.OpenModal(new AssignModal(app, b.Id, pid)));
+                    Ui.OnTap(empty, () => app.OpenModal(new AssignModal(app, b.Id, professionId)));
                     slots.Add(empty);
                     continue;
                 }
@@ -127,7 +126,7 @@ public sealed class WorkPage(AppRoot app) : Page(app)
 }
 
 /// <summary>Put a hero to work in a specific building (or shop) — lists who's free to go.</summary>
-public sealed class AssignModal(AppRoot app, string buildingId, string? professionId = null) : Modal(app)
+public sealed class AssignModal(AppRoot app, string buildingId, string professionId = null) : Modal(app)
 {
     public override string Title => "Work at the " + D.Buildings[buildingId].Name;
     protected override bool Large => true;

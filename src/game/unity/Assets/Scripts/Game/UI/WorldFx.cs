@@ -139,15 +139,15 @@ public sealed class WorldFx
 
     private sealed class Sprite
     {
-        public VisualElement El = null!;
-        public Texture2D[] Frames = null!;
+        public VisualElement El;
+        public Texture2D[] Frames;
         public float Fps, Phase;
         public int Shown = -1;
     }
 
     private sealed class Cloud
     {
-        public VisualElement El = null!;
+        public VisualElement El;
         public float X, Width, Speed;
     }
 }

@@ -123,17 +123,15 @@ namespace HeroesHaveJobs.Game.UI
                 if (n.Dungeon != null && v.State.Cleared.Contains(n.Dungeon))
                     el.AddToClassList("cleared");
 
-                var captured = n;   // without this every hover would show the last node in the loop
-
-                el.RegisterCallback<PointerEnterEvent>(_ => ShowTip(captured));
+                el.RegisterCallback<PointerEnterEvent>(_ => ShowTip(n));
                 el.RegisterCallback<PointerLeaveEvent>(_ => tip.style.display = DisplayStyle.None);
 
                 Ui.OnTap(el, () =>
                 {
-                    if (onVillageEnter != null && captured.Type == NodeType.Village)
+                    if (onVillageEnter != null && n.Type == NodeType.Village)
                         onVillageEnter();
                     else
-                        Select(captured.Id);
+                        Select(n.Id);
                 });
 
                 map.Add(el);
@@ -367,9 +365,8 @@ namespace HeroesHaveJobs.Game.UI
                     shadow.pickingMode = PickingMode.Ignore;
                     el.Add(shadow);
                     el.Add(Ui.Icon(null, 36, "phase-badge-icon"));
-                    var capturedId = e.Id;
                     if (onExpeditionTap != null)
-                        Ui.OnTap(el, () => onExpeditionTap(capturedId));
+                        Ui.OnTap(el, () => onExpeditionTap(e.Id));
                     else
                         el.pickingMode = PickingMode.Ignore;   // marker is decorative until wired
                     map.Add(el);
