@@ -203,9 +203,9 @@ namespace HeroesHaveJobs.Game.UI
                     ? item.Icon : null;
             }
             var bar = Ui.El("topbar");
-            bar.Add(el(Icon("currency.gold"), out goldLabel));
-            bar.Add(el(ArtLibrary.Load(Population()), out populationLabel));
-            bar.Add(el(ArtLibrary.Load(Food()), out foodLabel));
+            bar.Add(Counter(Icon("currency.gold"), out goldLabel));
+            bar.Add(Counter(ArtLibrary.Load(Population()), out populationLabel));
+            bar.Add(Counter(ArtLibrary.Load(Food()), out foodLabel));
             return bar;
         }
 
@@ -414,7 +414,7 @@ namespace HeroesHaveJobs.Game.UI
 
         // ---------------- shared builders ----------------
 
-        internal static VisualElement el(Texture2D icon, out Label label)
+        internal static VisualElement Counter(Texture2D icon, out Label label)
         {
             label = Ui.Text("0");
             return Ui.El("currency", Ui.Icon(icon, 20), label);

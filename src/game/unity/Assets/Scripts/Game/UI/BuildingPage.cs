@@ -24,8 +24,8 @@ namespace HeroesHaveJobs.Game.UI
         {
             if (BuildingId == null) return;
             root.style.paddingTop = root.style.paddingRight = root.style.paddingLeft = 0;
-            bool blacksmithBusy = V.Workers(BuildingId).Count > 0;
-            var scene = new InteriorScene(BuildingId, blacksmithBusy);
+            bool working = V.Workers(BuildingId).Count > 0;
+            var scene = new InteriorScene(BuildingId, working);
             scene.AddToClassList("fill");
             root.Add(scene);
 
@@ -228,35 +228,35 @@ namespace HeroesHaveJobs.Game.UI
         {
             var flow = Ui.Row();
             flow.AddToClassList("interior-flow");
-            var crafters = b.AllProfessions.Select(id => D.Professions[id])
+            var gatherers = b.AllProfessions.Select(id => D.Professions[id])
                 .Where(p => p.Category == ProfessionCategory.Gather).ToList();
             var working = b.AllProfessions.Select(id => D.Professions[id])
                 .Where(p => p.Category == ProfessionCategory.Working).ToList();
-            string crafts = crafters.Select(p => p.Production.Item).FirstOrDefault(id => id != null);
-            string bakes = working.Select(p => p.Production.Input).FirstOrDefault(id => id != null);
-            if (crafts != null)
+            string gathered = gatherers.Select(p => p.Production.Item).FirstOrDefault(id => id != null);
+            string input = working.Select(p => p.Production.Input).FirstOrDefault(id => id != null);
+            if (gathered != null)
             {
-                var made = ProduceCell(ArtLibrary.Item(D, crafts),
-                    D.Items.TryGetValue(crafts, out var idf) ? idf.Name : crafts);
-                flow.Add(made.root);
-                WatchProduce(b.Id, made, crafts,
+                var gatheredCell = ProduceCell(ArtLibrary.Item(D, gathered),
+                    D.Items.TryGetValue(gathered, out var gatheredDef) ? gatheredDef.Name : gathered);
+                flow.Add(gatheredCell.root);
+                WatchProduce(b.Id, gatheredCell, gathered,
                     () => BatchOf(V.Workers(b.Id).Where(h => D.Professions[h.Profession].Category == ProfessionCategory.Gather)),
                     gather: true, consume: working.Count > 0 ? () => V.CraftInputPerTick(b.Id) : null);
             }
-            else if (bakes != null)
+            else if (input != null)
             {
-                var flour = ProduceCell(ArtLibrary.Item(D, bakes),
-                    D.Items.TryGetValue(bakes, out var idf2) ? idf2.Name : bakes);
-                flow.Add(flour.root);
-                flour.fill.style.display = DisplayStyle.None;
-                WatchProduce(b.Id, flour, bakes, () => 0, gather: false, consume: () => V.CraftInputPerTick(b.Id));
+                var inputCell = ProduceCell(ArtLibrary.Item(D, input),
+                    D.Items.TryGetValue(input, out var inputDef) ? inputDef.Name : input);
+                flow.Add(inputCell.root);
+                inputCell.fill.style.display = DisplayStyle.None;
+                WatchProduce(b.Id, inputCell, input, () => 0, gather: false, consume: () => V.CraftInputPerTick(b.Id));
             }
             if (working.Count > 0)
             {
-                if (crafts != null || bakes != null) flow.Add(Ui.Text("→", "interior-arrow"));
-                var baked = TypesProduceCell(working[0].Production);
-                flow.Add(baked.root);
-                WatchProduce(b.Id, baked, null,
+                if (gathered != null || input != null) flow.Add(Ui.Text("→", "interior-arrow"));
+                var outputCell = TypesProduceCell(working[0].Production);
+                flow.Add(outputCell.root);
+                WatchProduce(b.Id, outputCell, null,
                     () => BatchOf(V.Workers(b.Id).Where(h => D.Professions[h.Profession].Category == ProfessionCategory.Working)));
             }
             return Box("Production", flow);

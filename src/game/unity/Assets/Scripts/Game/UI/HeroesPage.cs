@@ -260,8 +260,8 @@ namespace HeroesHaveJobs.Game.UI
                 case HeroActivity.Adventuring:
                     return ("On the expedition", "status-adventure");
                 case HeroActivity.Infirmary:
-                    long slot = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
-                    int secs = h.HealedAt > 0 ? (int)Math.Max(0, h.HealedAt - slot) : 0;
+                    long now = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
+                    int secs = h.HealedAt > 0 ? (int)Math.Max(0, h.HealedAt - now) : 0;
                     return secs <= 0 ? ("Infirmary · ready", "status-inn") : ($"Infirmary · {secs}s", "status-inn");
                 default:
                     return h.Wounded

@@ -48,7 +48,7 @@ namespace HeroesHaveJobs.Game.UI
             picture.schedule.Execute(Tick).Every(16);
         }
 
-        private float K { get { return picture.resolvedStyle.width / SceneWidth; } }
+        private float PixelScale { get { return picture.resolvedStyle.width / SceneWidth; } }
 
         private VisualElement Add(Texture2D art, Rect box, string classes = null)
         {
@@ -107,7 +107,7 @@ namespace HeroesHaveJobs.Game.UI
         private void Tick()
         {
             float t = Time.realtimeSinceStartup;
-            float k = K;
+            float k = PixelScale;
             if (k <= 0f) return;
 
             // The sky strips share one scroll, staggered across their width.

@@ -115,11 +115,11 @@ public sealed class TownLogsModal : Modal
                 string place = string.IsNullOrEmpty(f.Place) || !D.Nodes.TryGetValue(f.Place, out var fn)
                     ? f.Place ?? "—" : fn.Name;
                 var row = Ui.Row(Ui.Text(f.Name, "small"));
-                var f2 = HeroDetail.FallenPowerLabel(V, f, "small", suffix: true);
-                if (f2 != null)
+                var power = HeroDetail.FallenPowerLabel(V, f, "small", suffix: true);
+                if (power != null)
                 {
                     row.Add(Ui.Text(" · ", "small"));
-                    row.Add(f2);
+                    row.Add(power);
                 }
                 row.Add(Ui.Text(" · " + place + " · " + AgoLabel(f.DiedAt), "small"));
                 root.Add(row);

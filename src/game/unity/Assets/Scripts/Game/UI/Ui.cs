@@ -92,17 +92,17 @@ namespace HeroesHaveJobs.Game.UI
             void Place(VisualElement top)
             {
                 if (tip == null || tip.panel == null || top == null) return;
-                var tw = tip.layout.width > 1 ? tip.layout.width : tip.resolvedStyle.width;
-                var th = tip.layout.height > 1 ? tip.layout.height : tip.resolvedStyle.height;
-                var tw0 = top.layout.width > 1 ? top.layout.width : top.resolvedStyle.width;
-                var th0 = top.layout.height > 1 ? top.layout.height : top.resolvedStyle.height;
-                if (tw < 1 || th < 1 || tw0 < 1 || th0 < 1) return;
+                var tipWidth = tip.layout.width > 1 ? tip.layout.width : tip.resolvedStyle.width;
+                var tipHeight = tip.layout.height > 1 ? tip.layout.height : tip.resolvedStyle.height;
+                var topWidth = top.layout.width > 1 ? top.layout.width : top.resolvedStyle.width;
+                var topHeight = top.layout.height > 1 ? top.layout.height : top.resolvedStyle.height;
+                if (tipWidth < 1 || tipHeight < 1 || topWidth < 1 || topHeight < 1) return;
                 var r = top.WorldToLocal(target.worldBound);
                 var x = r.xMin;
                 var y = r.yMax + 6;
-                if (y + th > th0 - 4) y = r.yMin - th - 6;
-                x = Mathf.Clamp(x, 4, Mathf.Max(4, tw0 - tw - 4));
-                y = Mathf.Clamp(y, 4, Mathf.Max(4, th0 - th - 4));
+                if (y + tipHeight > topHeight - 4) y = r.yMin - tipHeight - 6;
+                x = Mathf.Clamp(x, 4, Mathf.Max(4, topWidth - tipWidth - 4));
+                y = Mathf.Clamp(y, 4, Mathf.Max(4, topHeight - tipHeight - 4));
                 tip.style.left = x;
                 tip.style.top = y;
             }

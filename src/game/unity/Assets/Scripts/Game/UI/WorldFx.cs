@@ -7,7 +7,7 @@ using UnityEngine.UIElements;
 namespace HeroesHaveJobs.Game.UI;
 
 /// <summary>
-/// The village map, alive. These run as overlay elements keyed to the background painting's pixels:
+/// The world map, alive. These run as overlay elements keyed to the background painting's pixels:
 /// frames that cycle on a clock, drifting clouds, and a little star-twinkle over the whole scene.
 /// One tick loop drives all of it.
 ///

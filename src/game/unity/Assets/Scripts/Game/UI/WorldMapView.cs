@@ -9,8 +9,8 @@ using UnityEngine.UIElements;
 namespace HeroesHaveJobs.Game.UI
 {
     // World map — a read-only lens. The graph is drawn as an overlay in exactly the
-    // coordinates the server gave it: the art is authored to the same 1920x1080
-    // viewport the server's MapPosition is measured in, so node (40,50) sits over
+    // coordinates the game data gives it: the art is authored to the same 1920x1080
+    // viewport the data's MapPosition is measured in, so node (40,50) sits over
     // the same 40%,50% of the picture everywhere.
     public sealed class WorldMapView
     {
@@ -158,8 +158,8 @@ namespace HeroesHaveJobs.Game.UI
             if (Selected != null && !d.Nodes.ContainsKey(Selected)) Selected = null;
             if (SelectedExpedition != null)
             {
-                var left = v.FindExpedition(SelectedExpedition.Value);
-                if (left == null || left.Report != null) SelectedExpedition = null;
+                var run = v.FindExpedition(SelectedExpedition.Value);
+                if (run == null || run.Report != null) SelectedExpedition = null;
             }
 
             RefreshExpeditionMarkers();
@@ -233,12 +233,12 @@ namespace HeroesHaveJobs.Game.UI
                 info.Add(Ui.Text("A party is already bound for this place.", "small bad"));
 
             // A site explains whether its boss still waits.
-            if (n.Dungeon != null && d.Dungeons.TryGetValue(n.Dungeon, out var boss))
+            if (n.Dungeon != null && d.Dungeons.TryGetValue(n.Dungeon, out var dungeon))
             {
-                bool got = v.State.Cleared.Contains(boss.Id);
-                if (boss.Boss)
-                    info.Add(Ui.Text(got ? "Boss slain" : "A boss lurks here", got ? "muted small" : "small"));
-                else if (got) info.Add(Ui.Text("Cleared", "muted small"));
+                bool cleared = v.State.Cleared.Contains(dungeon.Id);
+                if (dungeon.Boss)
+                    info.Add(Ui.Text(cleared ? "Boss slain" : "A boss lurks here", cleared ? "muted small" : "small"));
+                else if (cleared) info.Add(Ui.Text("Cleared", "muted small"));
             }
             card.Add(info);
 
