@@ -50,7 +50,7 @@ namespace HeroesHaveJobs.Game
             return File.Exists(path) ? File.GetLastWriteTimeUtc(path) : DateTime.MinValue;
         }
 
-        public static string AllocId() => Guid.NewGuid().ToString("N").Substring(0, MaxSlots);
+        public static string AllocId() => Guid.NewGuid().ToString("N").Substring(0, 12);
 
         public static void SetCurrent(string id)
         {
